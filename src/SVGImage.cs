@@ -211,7 +211,7 @@ namespace librsvgdotnet
             {
                 // The handle is stored only when the library returns a non-zero pointer. On
                 // failure the GError, if any, supplies the exception message.
-                handle = rsvg_handle_new_from_data(data, data.Length - 1, out errorHandle);
+                handle = rsvg_handle_new_from_data(data, data.Length, out errorHandle);
             }
             catch (Exception e)
             {
