@@ -144,7 +144,7 @@ namespace librsvgdotnet
         private static extern void rsvg_init();
 
         [DllImport("librsvg-2-2.dll", EntryPoint = "rsvg_handle_new_from_data", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        private static extern IntPtr rsvg_handle_new_from_data([MarshalAs(UnmanagedType.LPStr)] string data, int data_len, out IntPtr error);
+        private static extern IntPtr rsvg_handle_new_from_data(byte[] data, int data_len, out IntPtr error);
 
         [DllImport("librsvg-2-2.dll", EntryPoint = "rsvg_handle_new_from_file", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr rsvg_handle_new_from_file([MarshalAs(UnmanagedType.LPStr)] string file_name, out IntPtr error);
@@ -184,6 +184,9 @@ namespace librsvgdotnet
         [DllImport("libgobject-2.0-0.dll", EntryPoint="g_type_init", CallingConvention=CallingConvention.Cdecl)]
         private static extern void g_type_init();
 
+        [DllImport("libglib-2.0-0.dll", EntryPoint = "g_error_free", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void g_error_free(IntPtr error);
+
         [DllImport("libgobject-2.0-0.dll", EntryPoint = "g_object_unref", CallingConvention = CallingConvention.Cdecl)]
         private static extern void g_object_unref(IntPtr obj);
 
@@ -210,8 +213,10 @@ namespace librsvgdotnet
             try
             {
                 // The handle is stored only when the library returns a non-zero pointer. On
-                // failure the GError, if any, supplies the exception message.
-                handle = rsvg_handle_new_from_data(data, data.Length, out errorHandle);
+                // failure the GError, if any, supplies the exception message. The text goes to
+                // librsvg as UTF-8 bytes, and the length counts those bytes, not characters.
+                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(data);
+                handle = rsvg_handle_new_from_data(bytes, bytes.Length, out errorHandle);
             }
             catch (Exception e)
             {
@@ -223,8 +228,9 @@ namespace librsvgdotnet
                 if (errorHandle != IntPtr.Zero)
                 {
                     // The message is marshalled into a managed string, so the exception keeps the
-                    // text on its own.
+                    // text on its own and the native error can be freed.
                     GError errorStruct = (GError)Marshal.PtrToStructure(errorHandle, typeof(GError));
+                    g_error_free(errorHandle);
                     throw new Exception(errorStruct.message);
                 }
                 else

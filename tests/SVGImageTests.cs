@@ -20,6 +20,9 @@ namespace librsvgdotnet.Tests
             using (var bmp = svg.Image(200, 100, true))
                 Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(10, 10).ToArgb());
 
+            // Non-ASCII text is longer in UTF-8 bytes than in characters; all of it must load.
+            new SVGImage(Svg.Replace("<rect", "<title>café</title><rect")).Dispose();
+
             var e = Assert.Throws<Exception>(() => new SVGImage("not svg at all\n"));
             Assert.Contains("XML parse error", e.Message);
         }
