@@ -68,17 +68,17 @@ namespace librsvgdotnet
                 height = (int)outH;
             }
 
-            var _pixbuf = librsvgdotnet.SVGImage.gdk_pixbuf_new(librsvgdotnet.SVGImage.ColorSpace.Rgb,
+            var _pixbuf = gdk_pixbuf_new(ColorSpace.Rgb,
                 true,
                 8,
                 width,
                 height);
 
-            var rowstride = librsvgdotnet.SVGImage.gdk_pixbuf_get_rowstride(_pixbuf);
+            var rowstride = gdk_pixbuf_get_rowstride(_pixbuf);
             var _width = width;
             var _height = height;
 
-            var pbdata = librsvgdotnet.SVGImage.gdk_pixbuf_get_pixels(_pixbuf);
+            var pbdata = gdk_pixbuf_get_pixels(_pixbuf);
 
             //clear the pixbuf
             byte[] empty = new byte[rowstride * _height];
@@ -89,17 +89,17 @@ namespace librsvgdotnet
 
             // The surface draws straight into the pixbuf's pixel memory, so whatever cairo renders
             // ends up in pbdata. The surface must be destroyed before the pixbuf is released.
-            var surf = librsvgdotnet.SVGImage.cairo_image_surface_create_for_data(
-                librsvgdotnet.SVGImage.gdk_pixbuf_get_pixels(_pixbuf), 0, _width, _height, rowstride);
+            var surf = cairo_image_surface_create_for_data(
+                gdk_pixbuf_get_pixels(_pixbuf), 0, _width, _height, rowstride);
 
-            var cairo = librsvgdotnet.SVGImage.cairo_create(surf);
+            var cairo = cairo_create(surf);
 
             // The scale is set before rendering so the document's own units map onto output
             // pixels. When stretching, the two axes use different factors.
-            librsvgdotnet.SVGImage.cairo_scale(cairo, scaleX, scaleY);
+            cairo_scale(cairo, scaleX, scaleY);
             rsvg_handle_render_cairo(_rsvgHandle, cairo);
-            librsvgdotnet.SVGImage.cairo_destroy(cairo);
-            librsvgdotnet.SVGImage.cairo_surface_destroy(surf);
+            cairo_destroy(cairo);
+            cairo_surface_destroy(surf);
 
             var bmp = new System.Drawing.Bitmap(_width, _height);
 
@@ -132,7 +132,7 @@ namespace librsvgdotnet
 
             // The pixbuf is released only after its pixels have been copied into the bitmap, which
             // now belongs to the caller.
-            librsvgdotnet.SVGImage.g_object_unref(_pixbuf);
+            g_object_unref(_pixbuf);
 
             return bmp;
         }
