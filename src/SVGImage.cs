@@ -68,20 +68,18 @@ namespace librsvgdotnet
                 height = (int)outH;
             }
 
-            var _pixbuf = gdk_pixbuf_new(ColorSpace.Rgb,
+            var pixbuf = gdk_pixbuf_new(ColorSpace.Rgb,
                 true,
                 8,
                 width,
                 height);
 
-            var rowstride = gdk_pixbuf_get_rowstride(_pixbuf);
-            var _width = width;
-            var _height = height;
+            var rowstride = gdk_pixbuf_get_rowstride(pixbuf);
 
-            var pbdata = gdk_pixbuf_get_pixels(_pixbuf);
+            var pbdata = gdk_pixbuf_get_pixels(pixbuf);
 
             //clear the pixbuf
-            byte[] empty = new byte[rowstride * _height];
+            byte[] empty = new byte[rowstride * height];
 
             // Zeroing the pixel memory leaves every pixel the SVG does not paint as all-zero
             // bytes, which reads as transparent in the ARGB bitmap.
@@ -90,7 +88,7 @@ namespace librsvgdotnet
             // The surface draws straight into the pixbuf's pixel memory, so whatever cairo renders
             // ends up in pbdata. The surface must be destroyed before the pixbuf is released.
             var surf = cairo_image_surface_create_for_data(
-                gdk_pixbuf_get_pixels(_pixbuf), 0, _width, _height, rowstride);
+                gdk_pixbuf_get_pixels(pixbuf), 0, width, height, rowstride);
 
             var cairo = cairo_create(surf);
 
@@ -101,9 +99,9 @@ namespace librsvgdotnet
             cairo_destroy(cairo);
             cairo_surface_destroy(surf);
 
-            var bmp = new System.Drawing.Bitmap(_width, _height);
+            var bmp = new System.Drawing.Bitmap(width, height);
 
-            var tempImage = new byte[rowstride * _height];
+            var tempImage = new byte[rowstride * height];
 
             Marshal.Copy(pbdata, tempImage, 0, tempImage.Length);
 
@@ -122,9 +120,9 @@ namespace librsvgdotnet
             else
             {
                 // copy with manual handling of padding
-                for (int i = 0; i < _height; i++)
+                for (int i = 0; i < height; i++)
                 {
-                    Marshal.Copy(tempImage, i * rowstride, new IntPtr(bmd.Scan0.ToInt64() + i * bmd.Stride), _width * 4);
+                    Marshal.Copy(tempImage, i * rowstride, new IntPtr(bmd.Scan0.ToInt64() + i * bmd.Stride), width * 4);
                 }
             }
 
@@ -132,7 +130,7 @@ namespace librsvgdotnet
 
             // The pixbuf is released only after its pixels have been copied into the bitmap, which
             // now belongs to the caller.
-            g_object_unref(_pixbuf);
+            g_object_unref(pixbuf);
 
             return bmp;
         }
