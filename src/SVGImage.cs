@@ -42,8 +42,8 @@ namespace librsvgdotnet
             rsvg_handle_get_dimensions(_rsvgHandle,ref data);
 
             // These factors map the document's intrinsic pixel size onto the requested size.
-            double scaleX = (double)w / (double)data.width;
-            double scaleY = (double)h / (double)data.height;
+            double scaleX = (double)w / data.width;
+            double scaleY = (double)h / data.height;
 
             if (stretch)
             {
