@@ -167,10 +167,10 @@ namespace librsvgdotnet
         private static extern void cairo_destroy(IntPtr cairo);
 
         [DllImport("libcairo-2.dll", EntryPoint = "cairo_surface_destroy", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void cairo_surface_destroy(IntPtr cairo);
+        private static extern void cairo_surface_destroy(IntPtr surface);
 
         [DllImport("libcairo-2.dll", EntryPoint = "cairo_scale", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void cairo_scale(IntPtr cairo, double w, double h);
+        private static extern void cairo_scale(IntPtr cairo, double sx, double sy);
 
         #endregion Cairo methods
 
