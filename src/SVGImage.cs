@@ -88,7 +88,7 @@ namespace librsvgdotnet
             // The surface draws straight into the pixbuf's pixel memory, so whatever cairo renders
             // ends up in pbdata. The surface must be destroyed before the pixbuf is released.
             var surf = cairo_image_surface_create_for_data(
-                gdk_pixbuf_get_pixels(pixbuf), 0, width, height, rowstride);
+                pbdata, 0, width, height, rowstride);
 
             var cairo = cairo_create(surf);
 
